@@ -4,7 +4,7 @@ using Microsoft.Extensions.Logging.Abstractions;
 using System;
 using MelveNix.src.DeviceManagers;
 
-using static MelveNix.src.Enums;
+using MelveNix.src.Enums;
 
 namespace MelveNix.src
 {

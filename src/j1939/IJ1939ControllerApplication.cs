@@ -1,6 +1,5 @@
 using MelveNix.src.j1939.CanID;
 using MelveNix.src.j1939.Messages;
-using MelveNix.src.j1939.Messages.ConfigMessage;
 using MelveNix.src.Utils;
 using System;
 using System.Threading;

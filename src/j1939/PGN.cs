@@ -35,6 +35,15 @@ namespace MelveNix.src.j1939
         readonly int PGNShift = 0;
         readonly uint PGNMask = 0x3ffff;
 
+        /// <summary>SAE J1939-21 PDU formats and the global address</summary>
+        public const byte PGN_PF_ACK = 0xE8;
+        public const byte PGN_PF_AddressClaim = 0xEE;
+        public const byte PGN_PF_TP_CM = 0xEC;
+        public const byte PGN_PF_DT = 0xEB;
+        public const byte PGN_PS_Global = 0xFF;
+        public const byte PGN_PS_ACK = PGN_PS_Global;
+        public const byte PGN_PS_AddressClaim = PGN_PS_Global;
+
         #endregion
 
 

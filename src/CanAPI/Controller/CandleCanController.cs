@@ -26,9 +26,6 @@ public class CandleCanController : ICanAPIController
         // channel is started.
         candleChannel.AddReceiveCallback(ReceiveAction);
     }
-    /// <summary>
-    /// 250 kbit/s has no case here and raises an exception, unlike the PCAN mapping.
-    /// </summary>
     private int ConverToCandleBitRate(TECANBitRate bitRate)
     {
         switch (bitRate)
@@ -40,6 +37,8 @@ public class CandleCanController : ICanAPIController
                 return 100000;
             case TECANBitRate.CAN_125_kBit:
                 return 125000;
+            case TECANBitRate.CAN_250_kBit:
+                return 250000;
             case TECANBitRate.CAN_500_kBit:
                 return 500000;
             case TECANBitRate.CAN_1000_kBit:

@@ -1,7 +1,5 @@
 using MelveNix.src.Enums;
 using MelveNix.src.Utils;
-using PCAN;
-using PCAN.Functions;
 using System;
 using System.Threading;
 using static System.Net.Mime.MediaTypeNames;

@@ -7,6 +7,7 @@ using Microsoft.Extensions.Logging.Abstractions;
 
 using MelveNix.src;
 using MelveNix.src.j1939;
+using MelveNix.src.j1939.ControllerApplication;
 using MelveNix.src.j1939.DataFrame;
 using MelveNix.src.j1939.Messages;
 using MelveNix.src.Utils;
@@ -338,7 +339,7 @@ namespace MelveNix.j1939
 
             DownloadStatusMsg downloadStatusMsg = new DownloadStatusMsg(aJ1939Msg);
 
-            if (downloadStatusMsg.DownloadStatus != DownloadStatus.OK)
+            if (downloadStatusMsg.DownloadStatus != DownloadStatus.NoError)
             {
                 throw new System.Exception($"Download has failed. Download Status: {downloadStatusMsg.DownloadStatus}.");
             }
@@ -489,7 +490,7 @@ namespace MelveNix.j1939
             if (aJ1939Msg == null) throw new System.TimeoutException("Did not receive Live Update Status message.");
 
             AckMsg ackMsg = new AckMsg(aJ1939Msg);
-            if (ackMsg.AckCode != AckCode.Accept)
+            if (ackMsg.AckCode != AckCode.PositiveAck)
             {
                 throw new TouchEncoderException(this, $"Did not accept the Live data transfer. Ack code: {ackMsg.AckCode}");
             }

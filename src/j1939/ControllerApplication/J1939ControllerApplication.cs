@@ -8,15 +8,11 @@ using System.Threading.Tasks;
 using MelveNix.j1939.DataFrame;
 using MelveNix.src.CanAPI;
 using MelveNix.src.CanAPI.Controller;
-using MelveNix.src.CanAPI.WrapperCanAPI;
 using MelveNix.src.j1939;
 using MelveNix.src.j1939.CanID;
 using MelveNix.src.j1939.DataFrame;
 using MelveNix.src.j1939.Messages;
 using MelveNix.src.Utils;
-using MelveNix.src.Utils.PCAN;
-using MelveNix.src.Utils.PCANFD;
-using MelveNix.src.Utils.STM32;
 using Microsoft.Extensions.Logging;
 
 namespace MelveNix.src.j1939.ControllerApplication
@@ -32,6 +28,7 @@ namespace MelveNix.src.j1939.ControllerApplication
     /// </summary>
     public class J1939ControllerApplication : IJ1939ControllerApplication, IControllerApplication, IDisposable
     {
+        public const byte NullAddress = 254;
         private readonly Lock MessageQueueLock = new();
         private readonly ILogger? CALogger;
 
@@ -315,7 +312,7 @@ namespace MelveNix.src.j1939.ControllerApplication
 
             while(sw.ElapsedMilliseconds < timeout)
             {
-                queue.TryTake(out J1939Message? ret, timeout: 0);
+                queue.TryTake(out J1939Message? ret, millisecondsTimeout: 0);
 
                 if(ret == null)
                     continue;

@@ -8,7 +8,8 @@ namespace MelveNix.src.j1939.DataFrame
     public enum ConfigCommands : Byte
     {
         LiveUpdate = 0x55,
-        Restart = 0x44
+        Restart = 0x44,
+        ScreenCommand = 0x01
 
     }
 }

@@ -1,5 +1,4 @@
 using MelveNix.j1939.DataFrame;
-using MelveNix.src.Hardware;
 using MelveNix.src.j1939.CanID;
 
 namespace MelveNix.src.j1939.DataFrame

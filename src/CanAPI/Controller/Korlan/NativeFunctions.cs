@@ -1,4 +1,3 @@
-using PCAN.Functions;
 using System;
 using System.Linq;
 using System.Runtime.InteropServices;
@@ -147,6 +146,14 @@ namespace MelveNix.src.CanAPI.Controller.Korlan
             CANAL_ERROR_COMMUNICATION
         }
 
+
+        /// <summary>
+        /// Bit rates named in the configuration string of a channel open.
+        /// </summary>
+        public enum CanalBaudRate
+        {
+            CANAL_BAUD_1000K
+        }
 
         /// <summary>
         /// This matches the driver's status block layout, with a single 32-bit status word.
@@ -330,6 +337,13 @@ namespace MelveNix.src.CanAPI.Controller.Korlan
         /// </summary>
         [DllImport(@".\src\CanAPI\Controller\Korlan\usb2canDll\x64_dll\usb2can.dll", CharSet = CharSet.Ansi)] // 64 bit
         public static extern IntPtr CanalGetVendorString();
+
+        /// <summary>
+        /// Returns the device IDs of the attached devices whose hardware ID contains hardwareID.
+        /// This is an ascii readable string, the IDs separated by ';'.
+        /// </summary>
+        [DllImport(@".\src\CanAPI\Controller\Korlan\usb2canDll\x64_dll\usb2can.dll", CharSet = CharSet.Ansi)] // 64 bit
+        public static extern IntPtr CanalGetHardwareList(string hardwareID);
 
     }
 
