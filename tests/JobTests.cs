@@ -5,10 +5,14 @@ using System.Security.Cryptography;
 using System.Text;
 using MelveNix.j1939;
 using MelveNix.src;
+using MelveNix.src.CanAPI.Controller;
 using MelveNix.src.CanAPI.Controller.Korlan;
 using MelveNix.src.DeviceManagers;
 using MelveNix.src.Enums;
 using MelveNix.src.j1939;
+using MelveNix.src.j1939.ControllerApplication;
+using MelveNix.src.j1939.DataFrame;
+using Peak.Can.Basic;
 using TouchEncoderBus;
 using Xunit;
 
@@ -205,6 +209,7 @@ public class JobTests(BusFixture fixture)
     }
 }
 
+[Collection("bus")]
 public class AdapterTests
 {
     [Fact]
@@ -221,7 +226,33 @@ public class AdapterTests
     public void FindKorlanDevicesListsTheDeviceWithItsVendorString()
     {
         string deviceID = Assert.Single(KorlanCanController.FindKorlanDevices("VID_0483&PID_1234"));
+        // A search while channels are open closes none of them.
+        KorlanCanController[] open = [new(deviceID, TECANBitRate.CAN_500_kBit), new(deviceID, TECANBitRate.CAN_500_kBit)];
+        foreach (KorlanCanController channel in open)
+        {
+            channel.init(new Lock());
+        }
+        Assert.Equal([deviceID], KorlanCanController.FindKorlanDevices("VID_0483&PID_1234"));
+        foreach (KorlanCanController channel in open)
+        {
+            channel.Dispose();
+        }
         List<(string, string)> vendor = new KorlanCanController(deviceID, TECANBitRate.CAN_500_kBit).VendorString();
         Assert.Equal(["firmware_version", "hardware_version", "canal_version", "dll_version", "vendor"], vendor.Select(field => field.Item1));
+    }
+
+    [Fact]
+    public void CandleAndPcanAdaptersSendTheFirstDlcBytes()
+    {
+        ICanAPIController[] adapters = [new CandleCanController(Candle.Device.ListDevices()[0].Channels[0]), new PcanCanController(new PcanChannelInformation { ChannelHandle = PcanChannel.Usb01 })];
+        RequestForAddressFrame request = new(J1939ControllerApplication.NullAddress);
+        foreach (ICanAPIController adapter in adapters)
+        {
+            adapter.init(new Lock());
+            Assert.True(adapter.SendMessage(request.CanID.Get(), true, [.. request.Data, 0xFF, 0xFF], 3));
+            // The touch encoders of its segment answer the request for address claim.
+            Assert.NotNull(adapter.MessageQueue.Wait(2000));
+            adapter.Dispose();
+        }
     }
 }

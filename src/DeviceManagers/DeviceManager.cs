@@ -48,6 +48,7 @@ public abstract class DeviceManager:IDisposable
         }
 
         List<Exception> initErrors = new List<Exception>();
+        List<IJ1939ControllerApplication> started = new List<IJ1939ControllerApplication>();
         Lock initLock = new Lock();
         // Controllers initialise in parallel; they share initLock, which also guards initErrors.
         Parallel.ForEach(controllers, controller =>
@@ -55,6 +56,10 @@ public abstract class DeviceManager:IDisposable
             try
             {
                 controller.Init(initLock);
+                using (Lock.Scope scope = initLock.EnterScope())
+                {
+                    started.Add(controller);
+                }
             }
             catch (Exception e)
             {
@@ -70,10 +75,14 @@ public abstract class DeviceManager:IDisposable
         });
 
         // Controllers are kept only if every one initialised; a single failure leaves
-        // J1939Controllers empty.
+        // J1939Controllers empty, and the ones that did start are disposed.
         if (initErrors.Count == 0)
         {
             J1939Controllers.AddRange(controllers);
+        }
+        else
+        {
+            started.ForEach(controller => controller.Dispose());
         }
 
         return initErrors;

@@ -34,12 +34,14 @@ public enum Bitrate
     Pcan1000,
 }
 
+/// <summary>Flags: an extended remote request is Extended | RemoteRequest.</summary>
+[Flags]
 public enum MessageType
 {
-    Standard,
-    RemoteRequest,
-    Extended,
-    Status,
+    Standard = 0,
+    RemoteRequest = 1,
+    Extended = 2,
+    Status = 4,
 }
 
 public enum FilterBehavior
@@ -148,7 +150,7 @@ public class Worker
     {
         Link ??= new Link((id, extended, rtr, data) =>
         {
-            MessageType type = rtr ? MessageType.RemoteRequest : extended ? MessageType.Extended : MessageType.Standard;
+            MessageType type = (rtr ? MessageType.RemoteRequest : MessageType.Standard) | (extended ? MessageType.Extended : MessageType.Standard);
             if (Filters.Any(f => f.Type == type))
             {
                 return;
@@ -170,7 +172,7 @@ public class Worker
         {
             return false;
         }
-        Link.Send(message.ID, message.MsgType == MessageType.Extended, message.MsgType == MessageType.RemoteRequest, message.Data[..message.DLC]);
+        Link.Send(message.ID, message.MsgType.HasFlag(MessageType.Extended), message.MsgType.HasFlag(MessageType.RemoteRequest), message.Data[..message.DLC]);
         return true;
     }
 

@@ -19,22 +19,22 @@ enum { CANAL_ERROR_SUCCESS = 0, CANAL_ERROR_RCV_EMPTY = 19, CANAL_ERROR_NOT_OPEN
 /* NativeFunctions.MsgFlags */
 enum { FLAG_EXTENDED = 1, FLAG_RTR = 2 };
 
-/* NativeFunctions.CanalMSG: flags, obid, id, count, data[8], then timestamp at offset 24. */
+/* NativeFunctions.CanalMSG: flags, obid, id, count, data[8], then a 32-bit timestamp at offset 24. */
 typedef struct {
     uint32_t flags;
     uint32_t obid;
     uint32_t id;
     uint8_t count;
     uint8_t data[8];
-    int64_t timestamp;
+    uint32_t timestamp;
 } canalMsg;
 
 #define DEVICE_ID "ED000200"
 #define HARDWARE_ID "USB\\VID_0483&PID_1234\\" DEVICE_ID
 #define MAX_OPEN 64
 #define QUEUE_SIZE 4096
-/* Handles of open devices, far above the channel numbers that a "channel=N" open may name. */
-#define FIRST_HANDLE 256
+/* Handles of open devices count up from 1. */
+#define FIRST_HANDLE 1
 
 typedef struct {
     int fd;

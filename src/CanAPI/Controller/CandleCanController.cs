@@ -71,14 +71,14 @@ public class CandleCanController : ICanAPIController
 
     public bool SendMessage(uint canId, bool extended, byte[] data, byte dlc)
     {
-        if (dlc != data.Length)
+        if (dlc > data.Length)
         {
-            throw new ArgumentException("data length != dlc");
+            throw new ArgumentException("data length < dlc");
         }
 
         Frame frame = new Frame();
         frame.Identifier = canId;
-        frame.Data = data;
+        frame.Data = data[..dlc];
         frame.Extended = extended;
 
         // Send blocks, so it runs on a task and gives up after 10 seconds; the task may still be

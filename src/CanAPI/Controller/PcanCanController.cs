@@ -77,13 +77,13 @@ public class PcanCanController : ICanAPIController
 
     public bool SendMessage(uint canId, bool extended, byte[] data, byte dlc)
     {
-        if (dlc != data.Length)
+        if (dlc > data.Length)
         {
-            throw new ArgumentException("dlc is not the same as the data[] length");
+            throw new ArgumentException("dlc is more than the data[] length");
         }
         MessageType msgType = (extended) ? MessageType.Extended : MessageType.Standard;
-        // The dlc must equal data.Length, checked above, so the message length matches its
-        // payload.
+        // The dlc may not exceed data.Length, checked above; the message carries the first dlc
+        // bytes.
         PcanMessage message = new PcanMessage(canId, msgType, dlc, data,false);
 
         if (!ChannelWorker.Transmit(message))
@@ -107,10 +107,9 @@ public class PcanCanController : ICanAPIController
         UInt64 timestamp;
         while (ChannelWorker.Dequeue(out msg, out timestamp))
         {
-            bool ext_id = msg.MsgType == MessageType.Extended;
-            // A remote request is typed separately from extended, so ext_id is false for remote
-            // frames.
-            bool rtr = msg.MsgType == MessageType.RemoteRequest;
+            // The message type is a set of flags: an extended remote request carries both.
+            bool ext_id = msg.MsgType.HasFlag(MessageType.Extended);
+            bool rtr = msg.MsgType.HasFlag(MessageType.RemoteRequest);
             CanFrame CurrentCanFrame = new CanFrame(msg.ID, msg.Data, ext_id, rtr);
             MessageQueue.Put(CurrentCanFrame);
         }

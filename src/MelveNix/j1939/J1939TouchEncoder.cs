@@ -316,13 +316,14 @@ namespace MelveNix.j1939
             catch (UnexpectedMessageException ex)
             {
                 // A download status arriving mid-transfer means the device stopped the upload, so
-                // it is reported with its status. Any other unexpected message is swallowed, and
-                // the code goes on to wait for the status below.
+                // it is reported with its status. Any other unexpected message ends the upload as
+                // it is.
                 if (isDownLoadStatusMsg.CheckFormat(ex.Msg))
                 {
                     DownloadStatusMsg downloadStatusMsg1 = new DownloadStatusMsg(ex.Msg);
                     throw new TouchEncoderException(this, $" Download phase unexpectedly terminated. Download Status:  {downloadStatusMsg1.DownloadStatus}.");
                 }
+                throw;
             }
             /*
 * after uploading check the status

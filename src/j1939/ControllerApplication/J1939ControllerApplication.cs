@@ -52,7 +52,7 @@ namespace MelveNix.src.j1939.ControllerApplication
         /// </summary>
         private Dictionary<Name, byte?> Devices { get; }
 
-        private Dictionary<Name, BlockingCollection<J1939Message>> RecvQueueDict { get; }
+        private ConcurrentDictionary<Name, BlockingCollection<J1939Message>> RecvQueueDict { get; }
         
         private Dictionary<byte, Name> AddressBook { get; }
         private Task CAReceiveThread { get; }
@@ -140,7 +140,11 @@ namespace MelveNix.src.j1939.ControllerApplication
                 AddressBook[ControllerApplicationAddress] = CAName;
             }
 
-            SendMsg(frame.CanID, frame.Data, 100);
+            if (!SendMsg(frame.CanID, frame.Data, 100))
+            {
+                Log(LogLevel.Critical, $"CA Failed to send Address claim message.");
+                throw new ControllerApplicationException("Address Claim J1939Message is not send successfully.");
+            }
 
             Log(LogLevel.Information, $"CA communicate with this channel: {ChannelHandleName}. CA address: {ControllerApplicationAddress}.");
         }
@@ -366,7 +370,10 @@ namespace MelveNix.src.j1939.ControllerApplication
             // Callbacks run on the thread pool, so their order relative to each other and to this
             // method is not guaranteed.
             if(callback != null)
-                Task.Run(() => callback(currentProgress));
+            {
+                uint startProgress = currentProgress;
+                Task.Run(() => callback(startProgress));
+            }
 
             foreach (byte[] chunk in chunkedDatas)
             {
@@ -407,7 +414,7 @@ namespace MelveNix.src.j1939.ControllerApplication
                     if(currentProgress % 5 == 0 && callback != null)
                     {
                         Log(LogLevel.Debug, $"Upload progress: {currentProgress}");
-                        Task.Run(() => callback(currentProgress));
+                        Task.Run(() => callback(_progress));
                     }
                 }
             }
@@ -468,9 +475,9 @@ namespace MelveNix.src.j1939.ControllerApplication
                         throw new UnexpectedMessageException(res);
                     }
                     // The loop sends packets cur_packet through min(packets, TotalPackets,
-                    // NumPacketsToSend). For example, with 5 packets, next = 2 and num = 5, it
-                    // sends packets 2 to 5.
-                    int upper = Math.Min(packets.Length, Math.Min(frame.TotalPackets, msg.NumPacketsToSend)) - cur_packet;
+                    // cur_packet + NumPacketsToSend - 1). For example, with 5 packets, next = 2 and
+                    // num = 5, it sends packets 2 to 5; with next = 3 and num = 2, packets 3 and 4.
+                    int upper = Math.Min(packets.Length, Math.Min(frame.TotalPackets, cur_packet - 1 + msg.NumPacketsToSend)) - cur_packet;
 
                     for (int i = 0; i <= upper; i++)
                     {
@@ -602,7 +609,8 @@ namespace MelveNix.src.j1939.ControllerApplication
                             else
                             {
                                 Log(LogLevel.Critical, "Controller Application address got claimed. Please destroy this object and start a new instance.");
-                                this.Dispose();
+                                // Dispose waits for this task to end, so it runs on another one.
+                                Task.Run(this.Dispose);
                             }
                         }
                         AddNewDeviceFromAddrressClaim(addrMsg);
@@ -676,6 +684,7 @@ namespace MelveNix.src.j1939.ControllerApplication
 
             if (CAReceiveThread.Status != TaskStatus.Canceled && CAReceiveThread.Status != TaskStatus.RanToCompletion)
             {
+                CanController.Dispose();
                 throw new Exception($"{CAName} task thread did not exit properly");
             }
 

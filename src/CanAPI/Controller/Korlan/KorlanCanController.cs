@@ -174,9 +174,11 @@ public class KorlanCanController : ICanAPIController
         catch (AggregateException)
         {
         }
-        // Anything other than a normal finish or a cancellation counts as a failed shutdown.
+        // Anything other than a normal finish or a cancellation counts as a failed shutdown. The
+        // task has ended either way, so the handle is closed first.
         if (MessageThread.Status != TaskStatus.RanToCompletion && MessageThread.Status != TaskStatus.Canceled)
         {
+            NativeFunctions.CanalClose(this.Handle);
             throw new Exception(DeviceName + " task thread did not exit properly");
         }
 
@@ -199,7 +201,7 @@ public class KorlanCanController : ICanAPIController
         // A temporary channel is opened around the hardware-list query and closed again
         // afterwards.
         int canChannel = 2;
-        NativeFunctions.CanalOpen($"channel={canChannel};bitrate={NativeFunctions.CanalBaudRate.CANAL_BAUD_1000K}", NativeFunctions.CanFlags.None);
+        int handle = NativeFunctions.CanalOpen($"channel={canChannel};bitrate={NativeFunctions.CanalBaudRate.CANAL_BAUD_1000K}", NativeFunctions.CanFlags.None);
 
 
         string? matchingIDs;
@@ -207,6 +209,7 @@ public class KorlanCanController : ICanAPIController
 
         if (matchingIDs == null)
         {
+            NativeFunctions.CanalClose(handle);
             throw new Exception("failed to retreive hardward device IDs");
         }
         
@@ -214,7 +217,7 @@ public class KorlanCanController : ICanAPIController
         string[] frames = matchingIDs.Split(";");
         deviceIDs.AddRange(frames);
 
-        NativeFunctions.CanalClose(canChannel);
+        NativeFunctions.CanalClose(handle);
 
         return deviceIDs;
     }

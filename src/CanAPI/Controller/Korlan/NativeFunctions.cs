@@ -224,7 +224,7 @@ namespace MelveNix.src.CanAPI.Controller.Korlan
             /// Value is filled in by driver the absolute time is stored
             /// in microsecond resolution.
             /// </summary>
-            public long timestamp;
+            public uint timestamp;
         }
 
 
