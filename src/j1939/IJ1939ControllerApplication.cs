@@ -3,7 +3,6 @@ using MelveNix.src.j1939.Messages;
 using MelveNix.src.Utils;
 using System;
 using System.Threading;
-using static System.Collections.Specialized.BitVector32;
 
 namespace MelveNix.src.j1939
 {

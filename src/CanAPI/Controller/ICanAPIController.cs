@@ -2,8 +2,6 @@ using MelveNix.src.Enums;
 using MelveNix.src.Utils;
 using System;
 using System.Threading;
-using static System.Net.Mime.MediaTypeNames;
-using static System.Runtime.InteropServices.JavaScript.JSType;
 
 namespace MelveNix.src.CanAPI.Controller
 {
