@@ -4,7 +4,6 @@ using MelveNix.src.Enums;
 using MelveNix.src.j1939;
 using MelveNix.src.j1939.ControllerApplication;
 using Microsoft.Extensions.Logging;
-using System.Runtime.InteropServices;
 
 
 /// <summary>
@@ -47,28 +46,7 @@ public class AllDeviceManager : DeviceManager
         var pcan = PcanManager.GetTouchEncoders();
         var candle = CandleManager.GetTouchEncoders();
         var korlan = KorlanManager.GetTouchEncoders();
-        int num = pcan.Count + candle.Count + korlan.Count;
-        List<ITouchEncoder> returnList = new List<ITouchEncoder>(num);
-        // SetCount makes the list length equal num so the span below covers every slot; the three
-        // copies must fill exactly num entries.
-        CollectionsMarshal.SetCount(returnList, num);
-        Span<ITouchEncoder> encoderSpan = CollectionsMarshal.AsSpan(returnList);
-        int i = 0;
-
-        Span<ITouchEncoder> pcanSpan = CollectionsMarshal.AsSpan(pcan);
-        pcanSpan.CopyTo(encoderSpan.Slice(i, pcanSpan.Length));
-        i += pcanSpan.Length;
-
-        Span<ITouchEncoder> candleSpan = CollectionsMarshal.AsSpan(candle);
-        candleSpan.CopyTo(encoderSpan.Slice(i, candleSpan.Length));
-        i += candleSpan.Length;
-
-        Span<ITouchEncoder> korlanSpan = CollectionsMarshal.AsSpan(korlan);
-        korlanSpan.CopyTo(encoderSpan.Slice(i, korlanSpan.Length));
-        i += korlanSpan.Length;
-
-
-        return returnList;
+        return [.. pcan, .. candle, .. korlan];
     }
     /// <summary>
     /// This manager owns no controllers itself, so the base Refresh path that calls GetControllers

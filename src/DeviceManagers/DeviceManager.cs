@@ -3,7 +3,6 @@ namespace MelveNix.src.DeviceManagers;
 using MelveNix.src.Enums;
 using MelveNix.src.j1939;
 using Microsoft.Extensions.Logging;
-using System.Runtime.InteropServices;
 
 /// <summary>
 /// Base for one vendor's adapters: builds J1939 controllers, initialises them and collects the
@@ -40,11 +39,7 @@ public abstract class DeviceManager:IDisposable
         // initialised.
         if (exception != null)
         {
-            int num = 1;
-            List<Exception> returnList = new List<Exception>(num);
-            CollectionsMarshal.SetCount(returnList, num);
-            CollectionsMarshal.AsSpan(returnList)[0] = CanDriverException.AddCanDriverPref(exception, DeviceType);
-            return returnList;
+            return [CanDriverException.AddCanDriverPref(exception, DeviceType)];
         }
 
         List<Exception> initErrors = new List<Exception>();
