@@ -209,10 +209,10 @@ namespace MelveNix.j1939
 
             this.ControllerApplication.SendMsg(this.Name, cmd.CanID, cmd.Data, 100);
 
-            // The acknowledgement for a restart is recognised by the config PGN together with code
-            // 68; the checker is built before the send so its address matches the one the command
-            // went to.
-            var hasRestarted = AckMsg.GetChecker(this.Address, ConfigPGN, 68);
+            // The acknowledgement for a restart is recognised by the config PGN together with the
+            // restart command; the checker is built before the send so its address matches the one
+            // the command went to.
+            var hasRestarted = AckMsg.GetChecker(this.Address, ConfigPGN, (byte)ConfigCommands.Restart);
             if (this.ControllerApplication.RecevMsgWithFormat(this.Name, hasRestarted, (double)timeout) == null)
             {
                 throw new System.TimeoutException("Did not received Restart Ack message.");
@@ -480,9 +480,9 @@ namespace MelveNix.j1939
             LiveUpdateFrame cmd = new LiveUpdateFrame(ControllerApplication.ControllerApplicationAddress, Address,
                 componentType, (uint)data.Length, transportPGN);
 
-            // Acceptance of a live update is recognised by ack code 85 on the config PGN; a reply
-            // must arrive within 100 ms.
-            var isAckCode = AckMsg.GetChecker(this.Address, ConfigPGN, 85);
+            // Acceptance of a live update is recognised by the live update command on the config
+            // PGN; a reply must arrive within 100 ms.
+            var isAckCode = AckMsg.GetChecker(this.Address, ConfigPGN, (byte)ConfigCommands.LiveUpdate);
 
             this.ControllerApplication.SendMsg(Name, cmd.CanID, cmd.Data, 100);
 

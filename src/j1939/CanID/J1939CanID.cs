@@ -44,7 +44,7 @@ namespace MelveNix.src.j1939.CanID
     {
         public RequestForAddressClaimID(byte sourceAddress, byte priority = 6) : base(priority, sourceAddress)
         {
-            PGN = new PGN(0x00, 0x00, 0xea, 0xff);
+            PGN = new PGN(0x00, 0x00, 0xea, PGN.PGN_PS_Global);
         }
     }
 
@@ -55,7 +55,7 @@ namespace MelveNix.src.j1939.CanID
     {
         public AddressClaimID(byte sourceAddress, byte priority = 6) : base(priority, sourceAddress)
         {
-            PGN = new PGN(0x00, 0x00, 0xee, 0xff);
+            PGN = new PGN(0x00, 0x00, PGN.PGN_PF_AddressClaim, PGN.PGN_PS_AddressClaim);
         }
     }
 
@@ -103,7 +103,7 @@ namespace MelveNix.src.j1939.CanID
 
         public TransportPortocolManagementID(byte sourceAddress, byte destination, byte priority = 6) : base(priority, sourceAddress)
         {
-            PGN = new PGN(0x00, 0x00, 0xec, destination);
+            PGN = new PGN(0x00, 0x00, PGN.PGN_PF_TP_CM, destination);
         }
     }
 
@@ -115,7 +115,7 @@ namespace MelveNix.src.j1939.CanID
 
         public TransportPortocolDataTransferID(byte sourceAddress, byte destination, byte priority = 6) : base(priority, sourceAddress)
         {
-            PGN = new PGN(0x00, 0x00, 0xeb, destination);
+            PGN = new PGN(0x00, 0x00, PGN.PGN_PF_DT, destination);
         }
 
     }

@@ -70,7 +70,7 @@ namespace MelveNix.src.j1939.ControllerApplication
             RecvQueueDict = new();
             AddressBook = new();
             // 254 is the "no address" value that every send path checks before transmitting.
-            ControllerApplicationAddress = 254; // when init it will be set to 254 to indicate that it has not claim any addresses
+            ControllerApplicationAddress = NullAddress; // when init it will be set to 254 to indicate that it has not claim any addresses
             CAName = new Name(123);
 
             AddressClaimQueueDict = new();
@@ -178,7 +178,7 @@ namespace MelveNix.src.j1939.ControllerApplication
                 if (!deviceAddress.HasValue)
                 {
                     Log(LogLevel.Debug, $"CA:  {name} does not have a address within deviceAddress dict.");
-                    return 254;
+                    return NullAddress;
                 }
 
                 // Both dictionaries are updated together under the lock. A mismatch means that
@@ -228,7 +228,7 @@ namespace MelveNix.src.j1939.ControllerApplication
         {
             byte deviceAddress = GetDeviceAddress(name);
 
-            if (deviceAddress == 254)
+            if (deviceAddress == NullAddress)
             {
                 throw new ArgumentException("Unable to locate the device address.");
             }
@@ -271,7 +271,7 @@ namespace MelveNix.src.j1939.ControllerApplication
             int totalPackets = bamMsg.TotalPackets;
 
             List<byte> receivedDatas = new List<byte>();
-            FormatChecker dataChecker = TPCM_DataMsg.GetChecker(deviceAddress, 0xff);
+            FormatChecker dataChecker = TPCM_DataMsg.GetChecker(deviceAddress, PGN.PGN_PS_Global);
 
             for(int packetNumber = 1; packetNumber <= totalPackets; packetNumber++)
             {
@@ -355,7 +355,7 @@ namespace MelveNix.src.j1939.ControllerApplication
 
             byte deviceAddress = GetDeviceAddress(name);
 
-            if (deviceAddress == 0xfe)
+            if (deviceAddress == NullAddress)
             {
                 throw new ArgumentException("Unable to locate the device address.");
             }
@@ -522,13 +522,13 @@ namespace MelveNix.src.j1939.ControllerApplication
         /// </summary>
         public bool SendMsg(Name name, J1939CanID canID, byte[] data, double timeout = 100)
         {
-            if (ControllerApplicationAddress == 254)
+            if (ControllerApplicationAddress == NullAddress)
             {
                 throw new ControllerApplicationException("Controller Application Address is null address, please invoke ControllerApplication.Init().");
             }
 
             byte deviceAddress = GetDeviceAddress(name);
-            if (deviceAddress == 254)
+            if (deviceAddress == NullAddress)
             {
                 return false;
             }
@@ -549,7 +549,7 @@ namespace MelveNix.src.j1939.ControllerApplication
         /// </summary>
         private bool SendMsg(J1939CanID canID, byte[] data, double timeout = 100)
         {
-            if (ControllerApplicationAddress == 254)
+            if (ControllerApplicationAddress == NullAddress)
             {
                 throw new ControllerApplicationException("Controller Application Address is null address, please invoke ControllerApplication.Init().");
             }

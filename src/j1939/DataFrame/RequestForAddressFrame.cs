@@ -12,7 +12,7 @@ namespace MelveNix.src.j1939.DataFrame
 
         public RequestForAddressFrame(byte sourceAddress)
         {
-            Data = [0x00, 0xEE, 0x00];
+            Data = [0x00, PGN.PGN_PF_AddressClaim, 0x00];
             CanID = new RequestForAddressClaimID(sourceAddress);
         }
 

@@ -33,7 +33,7 @@ namespace MelveNix.src.j1939.Messages
                     return false;
                 }
 
-                if (msg.Data[0] != 0x03)
+                if (msg.Data[0] != (byte)UpdateStatusType.Component)
                 {
                     return false;
                 }
@@ -48,7 +48,7 @@ namespace MelveNix.src.j1939.Messages
 
         public ComponentStatusMsg(J1939Message msg) : base(msg)
         {
-            if (msg.Data[0] != 0x03)
+            if (msg.Data[0] != (byte)UpdateStatusType.Component)
             {
                 throw new ArgumentException("Invalid data field for component status message.");
             }

@@ -28,7 +28,7 @@ namespace MelveNix.src.j1939.Messages
                     return false;
                 }
 
-                if (msg.Data[0] != 0x01)
+                if (msg.Data[0] != (byte)UpdateStatusType.Download)
                 {
                     return false;
                 }
@@ -45,7 +45,7 @@ namespace MelveNix.src.j1939.Messages
         {
             // The constructor repeats the checker's tag test so a frame wrapped without going
             // through the checker still fails early.
-            if (msg.Data[0] != 0x01)
+            if (msg.Data[0] != (byte)UpdateStatusType.Download)
             {
                 throw new ArgumentException("Invalid data field for Download Acknowlegement message.");
             }

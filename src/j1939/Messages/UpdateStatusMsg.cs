@@ -24,7 +24,7 @@ namespace MelveNix.src.j1939.Messages
                     return false;
                 }
 
-                if (msg.Data[0] != 0x02)
+                if (msg.Data[0] != (byte)UpdateStatusType.Update)
                 {
                     return false;
                 }
@@ -39,7 +39,7 @@ namespace MelveNix.src.j1939.Messages
 
         public UpdateStatusMsg(J1939Message msg) : base(msg)
         {
-            if (msg.Data[0] != 0x02)
+            if (msg.Data[0] != (byte)UpdateStatusType.Update)
             {
                 throw new ArgumentException("Invalid data field for Update status message.");
             }
