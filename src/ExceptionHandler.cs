@@ -15,8 +15,8 @@ namespace MelveNix.src
 			{
 				action.Invoke();
 			}
-			catch (Exception ex) { exception = ex; };
-			return (exception);
+			catch (Exception ex) { exception = ex; }
+			return exception;
 		}
 	}
 }

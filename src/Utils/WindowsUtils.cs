@@ -11,6 +11,6 @@ namespace MelveNix.src.Utils
 		/// Boot time is found once, by subtracting the tick count of milliseconds since start from
 		/// the current local time. It uses kernel32, so it only works on Windows.
 		/// </summary>
-		public readonly static DateTime _systemStartTime = DateTime.Now - TimeSpan.FromMilliseconds((Int64)GetTickCount64());
+		public readonly static DateTime _systemStartTime = DateTime.Now - TimeSpan.FromMilliseconds(GetTickCount64());
 	}
 }

@@ -81,7 +81,7 @@ public class PcanCanController : ICanAPIController
         {
             throw new ArgumentException("dlc is more than the data[] length");
         }
-        MessageType msgType = (extended) ? MessageType.Extended : MessageType.Standard;
+        MessageType msgType = extended ? MessageType.Extended : MessageType.Standard;
         // The dlc may not exceed data.Length, checked above; the message carries the first dlc
         // bytes.
         PcanMessage message = new PcanMessage(canId, msgType, dlc, data,false);

@@ -154,8 +154,7 @@ namespace MelveNix.j1939
                     {
                         if (DeviceAddress != J1939ControllerApplication.NullAddress)
                         {
-                            LogLevel debug = LogLevel.Debug;
-                            Log(debug, $"{DateTime.Now.ToString("HH:mm:ss.ffff")} Address claim finished for device {this.Name.Value:X}.");
+                            Log(LogLevel.Debug, $"{DateTime.Now.ToString("HH:mm:ss.ffff")} Address claim finished for device {this.Name.Value:X}.");
                             break;
                         }
                     }
@@ -460,7 +459,7 @@ namespace MelveNix.j1939
         {
             if (extension != ".zip" && extension != ".tepkg")
             {
-                throw new ArgumentException((path + " : Invalid file extension. Expected: .zip, .tepkg  Actual : " + extension));
+                throw new ArgumentException(path + " : Invalid file extension. Expected: .zip, .tepkg  Actual : " + extension);
             }
             return File.ReadAllBytes(path);
         }

@@ -33,7 +33,7 @@ namespace MelveNix.src.j1939.CanID
                 throw new InvalidOperationException("PGN is null");
             }
             // For example, priority 6 contributes 6 << 26 = 0x18000000.
-            return (UInt32)((UInt32)Priority << 26) | ((UInt32)PGN.V << 8) | ((UInt32)SourceAddress);
+            return ((UInt32)Priority << 26) | (PGN.V << 8) | SourceAddress;
         }
     }
 

@@ -99,7 +99,7 @@ namespace MelveNix.src.j1939.ControllerApplication
             // send a request for address claim to all device.
             RequestForAddressFrame request = new(ControllerApplicationAddress);
 
-            if (!CanController.SendMessage(request.CanID.Get(), true, request.Data, (byte)3))
+            if (!CanController.SendMessage(request.CanID.Get(), true, request.Data, 3))
             {
                 Log(LogLevel.Critical, $"CA Failed to send Request for Address claim message.");
                 throw new ControllerApplicationException("Request address Claim J1939Message is not send successfully.");
@@ -171,7 +171,7 @@ namespace MelveNix.src.j1939.ControllerApplication
         /// </summary>
         public byte GetDeviceAddress(Name name)
         {
-            byte? deviceAddress = 254;
+            byte? deviceAddress;
             lock (MessageQueueLock)
             {
                 deviceAddress = Devices[name];
@@ -407,7 +407,7 @@ namespace MelveNix.src.j1939.ControllerApplication
                 // Percentage of the whole buffer, truncated. It is reported only when it lands
                 // exactly on a multiple of 5. For example, 3 equal chunks give 33, 66 and 100, so
                 // only 100 is reported.
-                uint _progress = (uint)((double)bytesSent / (double)data.Length * 100);
+                uint _progress = (uint)((double)bytesSent / data.Length * 100);
                 if( _progress > currentProgress)
                 {
                     currentProgress = _progress;
@@ -603,7 +603,6 @@ namespace MelveNix.src.j1939.ControllerApplication
                         {
                             if (CAName < addrMsg.Name)
                             {
-                                new AddressClaimFrame(ControllerApplicationAddress, CAName);
                                 throw new NotSupportedException("Reclaiming the Controller Application address is not supported.");
                             }
                             else

@@ -54,7 +54,7 @@ namespace MelveNix.src.j1939.DataFrame
             MessageSize = messageSize;
             // Rounds up so a partial last packet still counts. For example, 20 bytes gives
             // ceil(20/7) = 3 packets.
-            TotalPackets = (byte)Math.Ceiling((double)(double)messageSize / 7);
+            TotalPackets = (byte)Math.Ceiling((double)messageSize / 7);
             CanID = new TransportPortocolManagementID(src, dest);
             DataList = new List<byte>();
             DataList.Add(ControllByte);

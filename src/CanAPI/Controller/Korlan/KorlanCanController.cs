@@ -146,13 +146,12 @@ public class KorlanCanController : ICanAPIController
 
     private CanFrame ConverToCanFrame(NativeFunctions.CanalMSG msg)
     {
-        uint canId = (msg.id);
         byte[] data = new byte[msg.count];
-        Buffer.BlockCopy(msg.data, 0, data, 0, (int)msg.count);
+        Buffer.BlockCopy(msg.data, 0, data, 0, msg.count);
         bool extended = msg.flags.HasFlag(NativeFunctions.MsgFlags.ExtendedFrame);
         bool rtr = msg.flags.HasFlag(NativeFunctions.MsgFlags.RtrFrame);
 
-        return new CanFrame(canId, data, extended, rtr);
+        return new CanFrame(msg.id, data, extended, rtr);
     }
 
 
