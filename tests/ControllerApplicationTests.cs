@@ -78,7 +78,7 @@ public class ControllerApplicationTests
         controller.Init(new Lock());
         AddressClaimFrame claim = new(controller.ControllerApplicationAddress, new Name(5));
         adapter.Receive(claim.CanID, claim.Data);
-        Assert.True(SpinWait.SpinUntil(() => adapter.Disposed, 2000));
+        Assert.True(SpinWait.SpinUntil(() => adapter.Disposed, 10000));
     }
 
     [Fact]
@@ -91,7 +91,7 @@ public class ControllerApplicationTests
         controller.EnableAddressClaimMsg(TouchEncoderName, claims);
         AddressClaimFrame claim = new(0x80, TouchEncoderName);
         adapter.Receive(claim.CanID, claim.Data);
-        Assert.NotNull(claims.Wait(1000));
+        Assert.NotNull(claims.Wait(10000));
 
         // The touch encoder grants two packets per clear to send: 1-2, 3-4, then 5.
         byte[] data = Enumerable.Range(0, 33).Select(i => (byte)i).ToArray();

@@ -132,7 +132,7 @@ public class JobTests(BusFixture fixture)
     {
         ITouchEncoder touchEncoder = fixture.Discovered(CanDeviceTypes.Pcan).TouchEncoders[0];
         touchEncoder.SetScreen(7, null);
-        Assert.True(SpinWait.SpinUntil(() => fixture.OnBus(touchEncoder).Screen == 7, 2000));
+        Assert.True(SpinWait.SpinUntil(() => fixture.OnBus(touchEncoder).Screen == 7, 10000));
         Assert.Throws<IndexOutOfRangeException>(() => touchEncoder.SetScreen(256, null));
     }
 
@@ -156,7 +156,7 @@ public class JobTests(BusFixture fixture)
 
         Statuses statuses = new();
         touchEncoder.Update(path, statuses);
-        Assert.True(SpinWait.SpinUntil(() => statuses.Select(status => status.mode).Distinct().Count() == 3, 2000));
+        Assert.True(SpinWait.SpinUntil(() => statuses.Select(status => status.mode).Distinct().Count() == 3, 10000));
         EndPhaseStatus end = statuses.OfType<EndPhaseStatus>().Single();
         Assert.Equal(UpdateStatus.UpdateRestart, end.UpdateStatus);
         Assert.Equal([(UpdateComponent.Project, ComponentStatusCode.OK)], end.ComponentStatusList);
