@@ -32,11 +32,11 @@ public class CandleManager : DeviceManager
         {
             // The device must be open before its channels are used to build controllers.
             device.Open();
-            foreach (Channel cannel in device.Channels.Values)
+            foreach (Channel channel in device.Channels.Values)
             {
                 
 
-                ICanAPIController touchEncoderController = new CandleCanController(cannel, this.CanBitRate);
+                ICanAPIController touchEncoderController = new CandleCanController(channel, this.CanBitRate);
                 list.Add(new J1939ControllerApplication(touchEncoderController,Logger));
             }
         }

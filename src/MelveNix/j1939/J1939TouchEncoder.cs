@@ -319,8 +319,8 @@ namespace MelveNix.j1939
                 // it is.
                 if (isDownLoadStatusMsg.CheckFormat(ex.Msg))
                 {
-                    DownloadStatusMsg downloadStatusMsg1 = new DownloadStatusMsg(ex.Msg);
-                    throw new TouchEncoderException(this, $" Download phase unexpectedly terminated. Download Status:  {downloadStatusMsg1.DownloadStatus}.");
+                    DownloadStatusMsg interruptStatusMsg = new DownloadStatusMsg(ex.Msg);
+                    throw new TouchEncoderException(this, $" Download phase unexpectedly terminated. Download Status:  {interruptStatusMsg.DownloadStatus}.");
                 }
                 throw;
             }

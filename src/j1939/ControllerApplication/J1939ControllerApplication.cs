@@ -58,9 +58,9 @@ namespace MelveNix.src.j1939.ControllerApplication
         private Task CAReceiveThread { get; }
         private readonly CancellationTokenSource CancelTask;
 
-        private void Log(LogLevel serverity, string msg)
+        private void Log(LogLevel severity, string msg)
         {
-            CALogger.Log(serverity, $"{DeviceName}-{ChannelHandleName} : {msg}");
+            CALogger.Log(severity, $"{DeviceName}-{ChannelHandleName} : {msg}");
         }
         public J1939ControllerApplication(ICanAPIController canController, ILogger logger = null)
         {

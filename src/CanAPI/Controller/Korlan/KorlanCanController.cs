@@ -213,8 +213,8 @@ public class KorlanCanController : ICanAPIController
         }
         
         // The native list is semicolon separated; each part becomes one device ID.
-        string[] frames = matchingIDs.Split(";");
-        deviceIDs.AddRange(frames);
+        string[] foundIDs = matchingIDs.Split(";");
+        deviceIDs.AddRange(foundIDs);
 
         NativeFunctions.CanalClose(handle);
 
