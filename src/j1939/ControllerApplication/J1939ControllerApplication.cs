@@ -681,13 +681,12 @@ namespace MelveNix.src.j1939.ControllerApplication
                 // This is fine because the thread is cancel intentionally.
             }
 
+            CanController.Dispose();
+
             if (CAReceiveThread.Status != TaskStatus.Canceled && CAReceiveThread.Status != TaskStatus.RanToCompletion)
             {
-                CanController.Dispose();
                 throw new Exception($"{CAName} task thread did not exit properly");
             }
-
-            CanController.Dispose();
         }
     }
 }
